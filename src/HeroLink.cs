@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 class HeroLink : Form {
- const string host = "cloud-gateway.example";
+ static readonly string host = Environment.GetEnvironmentVariable("HEROLINK_HOST") ?? "cloud-gateway.example";
  static readonly string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "250Heroes", "link.dat");
  /// <summary>
  /// Each index matches servers[i] in start, and each port number also becomes its gateway path in

@@ -62,7 +62,7 @@ class Patcher : Form
     /// Working folder for the pending job list and installed.json.
     /// </summary>
     static string cache = Path.Combine(root, ".hero-update");
-    static string origin = "https://updates.example/";
+    static string origin = Environment.GetEnvironmentVariable("HEROLINK_ORIGIN") ?? "https://updates.example/";
     /// <summary>
     /// Path under origin from which the update config and server list are fetched.
     /// </summary>
@@ -72,9 +72,9 @@ class Patcher : Form
 
     /// <summary>
     /// Maps a manifest path such as LauncherCfg/PatchMusic/launcher.mp3 into the client folder by
-    /// turning its slashes into backslashes.
+    /// turning its slashes into the platform's directory separator.
     /// </summary>
-    static string local(string name) { return Path.Combine(root, name.Replace('/', '\\')); }
+    static string local(string name) { return Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)); }
     /// <summary>
     /// Returns the lowercase hex SHA-256 of a file's contents, the same form the manifest uses, so
     /// results compare with ordinary string equality.
