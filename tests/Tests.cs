@@ -44,7 +44,7 @@ public class Tests : IDisposable
 
     public void Dispose()
     {
-        if (server != null) { server.Kill(); server.WaitForExit(); }
+        stop();
         Directory.Delete(dir, true);
     }
 
@@ -86,9 +86,9 @@ public class Tests : IDisposable
         }
     }
 
-    static int run(string file, string args, string folder)
+    static int exit(Process p)
     {
-        using (var p = Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
+        using (p)
         {
             p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -96,9 +96,19 @@ public class Tests : IDisposable
         }
     }
 
-    void serve(string options)
+    static int run(string file, string args, string folder)
+    {
+        return exit(Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }));
+    }
+
+    void stop()
     {
         if (server != null) { server.Kill(); server.WaitForExit(); }
+    }
+
+    void serve(string options)
+    {
+        stop();
         Directory.CreateDirectory(stub);
         string dll = Path.GetFullPath(Path.Combine(bin, "../../../../stubs/server/bin/Debug/net10.0/Stubs.dll"));
         server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --urls https://localhost:5443 --release \"" + release + "\" --keys " + key + " " + options) { WorkingDirectory = stub, UseShellExecute = false, RedirectStandardOutput = true });
@@ -128,12 +138,7 @@ public class Tests : IDisposable
 
     int herolink(string args)
     {
-        using (var p = start(args))
-        {
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return p.ExitCode;
-        }
+        return exit(start(args));
     }
 
     int import(string key)

@@ -6,7 +6,8 @@
  *   by --keys (comma-separated). The game servers behind it are a plain stand-in: a greeting on
  *   31000 and 31001, then every message echoed; --games lists the ports that are up.
  * The localhost certificate is made once and written to localhost.pem and localhost.key in the
- * working folder; `cert-sync --user localhost.pem` makes Mono trust it.
+ * working folder; `cert-sync --user localhost.pem` makes Mono trust it (run it twice when the first
+ * run only removes an older localhost certificate).
  * Start: dotnet run --project stubs/server -- --urls https://localhost:5443 --release DIR --keys KEY
  */
 using System.IO.Compression;
