@@ -183,14 +183,15 @@ class Patcher : Form
         }
         // A file in the previous manifest but not in this one returns to its state before the
         // first update: its .250base copy is staged as the new contents, or, when a .250absent
-        // marker shows there was no file, it is listed for removal.
+        // marker shows there was no file, it is listed for removal. With neither, no update ever
+        // changed it, so it is left as it is.
         foreach (var f in old.files)
             if (!files.Contains(f.path))
             {
                 string path = target(f.path);
                 if (File.Exists(path + ".250base")) File.Copy(path + ".250base", path + ".250part", true);
                 else if (File.Exists(path + ".250absent")) missing.Add(f.path);
-                else throw new Exception("缺少回退备份 " + f.path);
+                else continue;
                 jobs.Add(f.path);
             }
         // Nothing changed, so there is no game check, no backup and no pending file.

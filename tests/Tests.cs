@@ -208,8 +208,13 @@ public class Tests : IDisposable
     [Fact]
     public void LaterReleasesUpdateBlocksAndRevertDroppedFiles()
     {
-        string data = Path.Combine(client, "Data.jmp"), image = Path.Combine(client, "LauncherCfg", "PatchUI", "logo.png");
+        string data = Path.Combine(client, "Data.jmp"), image = Path.Combine(client, "LauncherCfg", "PatchUI", "logo.png"), kept = Path.Combine(client, "LauncherCfg", "PatchUI", "kept.png");
         File.WriteAllBytes(data, archive());
+        // kept already matches the first release, so it is never backed up.
+        byte[] green = png(Color.Green);
+        Directory.CreateDirectory(Path.GetDirectoryName(kept));
+        File.WriteAllBytes(kept, green);
+        put("LauncherCfg/PatchUI/kept.png", green);
         byte[] next = archive(3, 40);
         put("Data.jmp", next);
         put("LauncherCfg/PatchUI/logo.png", png(Color.Gold));
@@ -225,9 +230,11 @@ public class Tests : IDisposable
 
         File.Delete(Path.Combine(release, "Data.jmp"));
         File.Delete(Path.Combine(release, "LauncherCfg", "PatchUI", "logo.png"));
+        File.Delete(Path.Combine(release, "LauncherCfg", "PatchUI", "kept.png"));
         Assert.Equal(0, herolink("--check"));
         Assert.Equal(archive(), File.ReadAllBytes(data));
         Assert.False(File.Exists(image));
+        Assert.Equal(green, File.ReadAllBytes(kept));
     }
 
     [Fact]
