@@ -136,9 +136,9 @@ class Patcher : Form
         Directory.CreateDirectory(cache);
         // Runs before any hashing so that an earlier interrupted swap is rolled back first.
         restore();
-        string legacy = Path.Combine(cache, "installed.json");
+        string installed = Path.Combine(cache, "installed.json");
         // The manifest applied last time; with no record, an empty one means nothing is reverted.
-        var old = File.Exists(legacy) ? json.Deserialize<PatchManifest>(File.ReadAllText(legacy)) : new PatchManifest { files = new PatchFile[0] };
+        var old = File.Exists(installed) ? json.Deserialize<PatchManifest>(File.ReadAllText(installed)) : new PatchManifest { files = new PatchFile[0] };
         var jobs = new List<string>();
         var missing = new List<string>();
         var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -156,7 +156,7 @@ class Patcher : Form
             string part = path + ".250part";
             // For this one manifest hash, Live.Build is tried first; when it returns true the
             // staged file is queued without the size and hash check used below.
-            if (f.sha == "6601a7fe427c60e1604aeef3ff7d61cb3ddf054293098598ab5bf05d630f3c07" && Live.Build(path, part)) { jobs.Add(f.path); continue; }
+            if (f.sha == Live.target && Live.Build(path, part)) { jobs.Add(f.path); continue; }
             // The block route needs a local copy to reuse. When Delta.Build returns false the code
             // falls through to a whole download, while an exception from it ends the attempt.
             if (f.blocks != null && File.Exists(path) && Delta.Build(origin + "patches/" + f.sha, path, part, f, progress))
@@ -234,7 +234,7 @@ class Patcher : Form
             }
             // installed.json is written before pending is deleted; a failure at any step of the
             // swap rolls every job back and rethrows.
-            atomic(legacy, Encoding.UTF8.GetBytes(json.Serialize(m)));
+            atomic(installed, Encoding.UTF8.GetBytes(json.Serialize(m)));
             File.Delete(pending);
         }
         catch { restore(); throw; }
@@ -319,7 +319,7 @@ class Patcher : Form
             {
                 int last = -1;
                 string prev = "";
-                await Task<Task>.Run(delegate { run(delegate(string t, int v) {
+                await Task.Run(delegate { run(delegate(string t, int v) {
                     if (last == v && t == prev) return;
                     last = v; prev = t;
                     // Width follows the percentage, e.g. 50 on an 880-pixel client area gives 440.
