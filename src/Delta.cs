@@ -37,7 +37,7 @@ class Delta
     {
         while (count > 0)
         {
-            int n = s.Read(buf, 0, (int)Math.Min((long)buf.Length, count));
+            int n = s.Read(buf, 0, (int)Math.Min(buf.Length, count));
             if (n <= 0) throw new EndOfStreamException();
             d.Write(buf, 0, n);
             count -= n;
@@ -78,7 +78,7 @@ class Delta
             h.Initialize();
             while (left > 0)
             {
-                int c = src.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+                int c = src.Read(buf, 0, (int)Math.Min(buf.Length, left));
                 if (c == 0) throw new EndOfStreamException();
                 h.TransformBlock(buf, 0, c, buf, 0);
                 left -= c;
@@ -121,7 +121,7 @@ class Delta
                 int header = gzip.ReadInt32(), count = gzip.ReadInt32();
                 if (header < 54 || header > 33554432 || count <= 0 || count > 100000) throw new InvalidDataException();
                 byte[] head = gzip.ReadBytes(header);
-                long at = header, copied = 0, done = data.Length; int inserts = 0;
+                long at = header, missing = 0, done = data.Length; int inserts = 0;
                 var parts = new List<Part>();
                 for (int i = 0; i < count; i++)
                 {
@@ -130,9 +130,9 @@ class Delta
                     if (n < 0 || at + n > f.size || sha.Length != 64) throw new InvalidDataException();
                     at += n;
                     if (n == 0) continue;
-                    // copied sums the bytes that must be downloaded; blocks found locally keep
+                    // missing sums the bytes that must be downloaded; blocks found locally keep
                     // their position in the local file.
-                    long pos; if (!local.TryGetValue(sha, out pos)) { pos = -1; copied += n; }
+                    long pos; if (!local.TryGetValue(sha, out pos)) { pos = -1; missing += n; }
                     Part last = parts.Count == 0 ? null : parts[parts.Count - 1];
                     // Consecutive downloads merge into one range, and local blocks merge when
                     // adjacent in the local file, e.g. blocks at 1000 of 200 bytes and 1200 of 300
@@ -154,16 +154,16 @@ class Delta
                     {
                         Part p = parts[i];
                         if (parts[i - 1].pos < 0 && p.pos >= 0 && p.len < 262144 && parts[i + 1].pos < 0)
-                        { parts[i - 1].len += p.len + parts[i + 1].len; copied += p.len; inserts--; parts.RemoveRange(i, 2); }
+                        { parts[i - 1].len += p.len + parts[i + 1].len; missing += p.len; inserts--; parts.RemoveRange(i, 2); }
                         else i++;
                     }
                 }
                 // Gives up when the index plus the missing bytes reach the whole file size, or
                 // when more than 350 ranges remain.
-                if (copied + data.Length >= f.size || inserts > 350) return false;
+                if (missing + data.Length >= f.size || inserts > 350) return false;
                 // done starts with the index already fetched and need is the total to download;
                 // progress is scaled to 95, so 2 MB of 8 MB shows 23.
-                long need = copied + done;
+                long need = missing + done;
                 show("差异下载 " + f.path + "   " + size(done) + " / " + size(need), (int)(95 * done / need));
                 using (FileStream dst = File.Create(stage))
                 {
