@@ -101,15 +101,15 @@ class HeroLink : Form {
   string key = input.Text.Trim();
   // Declared outside try so the catch can stop whichever listeners started; unstarted slots stay
   // null.
-  var servers = new TcpListener[3];
+  var servers = new TcpListener[ports.Length];
   input.Enabled = action.Enabled = false; status.Text = "正在验证密钥…";
   try {
    await verify(key);
    // ExclusiveAddressUse makes a port already held elsewhere fail with SocketException, which the
    // catch reports as port busy.
-   for (int i = 0; i < 3; i++) { servers[i] = new TcpListener(IPAddress.Loopback, ports[i]); servers[i].ExclusiveAddressUse = true; servers[i].Start(); }
+   for (int i = 0; i < ports.Length; i++) { servers[i] = new TcpListener(IPAddress.Loopback, ports[i]); servers[i].ExclusiveAddressUse = true; servers[i].Start(); }
    save(key);
-   for (int i = 0; i < 3; i++) listen(servers[i], key, ports[i]);
+   for (int i = 0; i < ports.Length; i++) listen(servers[i], key, ports[i]);
    status.Text = "验证成功。请保持本窗口运行，使用对应账号登录。";
    action.Text = "清除密钥并退出"; action.Enabled = true; play.Enabled = true; play.PerformClick();
   } catch (Exception e) {
@@ -141,7 +141,7 @@ class HeroLink : Form {
   string key = File.ReadAllText(path).Trim(); await verify(key);
   // Every gateway must accept; for the first two the service must also send a non-empty message
   // within 8000 ms, otherwise this throws and the key is not saved.
-  foreach (var port in new[] { 31000, 31001, 51048 }) { using (var ws = await connect(key, port)) if (port != 51048) { using (var tc = new CancellationTokenSource(8000)) { var r = await ws.ReceiveAsync(new ArraySegment<byte>(new byte[1024]), tc.Token); if (r.Count == 0) throw new Exception(); } } }
+  foreach (var port in ports) { using (var ws = await connect(key, port)) if (port != 51048) { using (var tc = new CancellationTokenSource(8000)) { var r = await ws.ReceiveAsync(new ArraySegment<byte>(new byte[1024]), tc.Token); if (r.Count == 0) throw new Exception(); } } }
   save(key);
  }
  [STAThread]
